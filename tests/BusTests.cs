@@ -72,7 +72,12 @@ public class BusTests
     [Fact]
     public async Task DebounceInRedis_CollapsesOneKeyOnly()
     {
-        await using var bus = await Bus.StartAsync(options => options.UseRedis(redis, 0));
+        // A wider window, since every notice opens a connection of its own before it is marked.
+        await using var bus = await Bus.StartAsync(options =>
+        {
+            options.UseRedis(redis, 0);
+            options.Delay = TimeSpan.FromSeconds(1);
+        });
         await AssertDebounces(bus);
     }
 

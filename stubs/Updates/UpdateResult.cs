@@ -20,6 +20,9 @@ public class UpdateResult<T>
     /// </summary>
     public static implicit operator bool(UpdateResult<T> result) => result.IsUpdated;
 
+    /// <summary>
+    /// Lets a result stand for its entity, such as where a result is copied with a new flag.
+    /// </summary>
     public static implicit operator T?(UpdateResult<T> result) => result.Entity;
 }
 
