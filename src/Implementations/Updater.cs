@@ -93,7 +93,7 @@ internal class Updater : IUpdater
     {
         // Adds take no row lock, since the record has no id until the insert returns.
         ICrudRepository<T> repository = this.factory.Get<T>(); // get repository of type plugged factory.
-        entity = (T)await repository.AddAsync(entity); // add entity to database.
+        entity = await repository.AddAsync(entity); // add entity to database.
         // Containers are built after the insert because the id and any builder-derived values only
         // exist once the database has assigned them.
         var containers = this.Wrap<T>(entity.Id, ChangesEvent.Created, builder(entity, pipeline)); // build container and wrap it.
@@ -159,8 +159,7 @@ internal class Updater : IUpdater
         Func<T, UpdateResult<T>> patch = PartialUpdater.UpdateFunc(updates, bindings); // generate patch function.
         // Delegating through self reuses the locked update path, so the partial patch runs under
         // the same per-record mutex and publishes only when the patch is applied.
-        UpdateResult<T> result = await this.self.UpdateAsync<T>(entityId, (update) => patch(update), containers); // update entity.
-        return result;
+        return await this.self.UpdateAsync<T>(entityId, (update) => patch(update), containers); // update entity.
     }
 
     Task<UpdateResult<T>> IUpdater.UpdateAsync<T>(T entity, IEnumerable<PartialUpdateContainer> updates, PropertyBindings<T> bindings, ChangesContainer[] containers)
@@ -182,8 +181,7 @@ internal class Updater : IUpdater
         // Apply's result decides whether notices are published, so a binding that reports no
         // change suppresses them even after DetectChanges found one.
         Func<T, bool> patch = (update) => UpdateAdapter.Apply(update, bindings); // generate patch function.
-        UpdateResult<T> result = await this.self.UpdateAsync(entityId, patch, containers); // update entity.
-        return result;
+        return await this.self.UpdateAsync(entityId, patch, containers); // update entity.
     }
 
     Task<UpdateResult<T>> IUpdater.UpdateAsync<T>(T entity, UpdateBindings<T> bindings, ChangesContainer[] containers)
