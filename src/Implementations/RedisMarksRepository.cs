@@ -9,15 +9,15 @@ internal class RedisMarksRepository : IMarksRepository
     /// <summary>
     /// Marks expire 60 seconds after their last increment.
     /// </summary>
-    private static TimeSpan livetime = TimeSpan.FromSeconds(60);
+    private static TimeSpan lifetime = TimeSpan.FromSeconds(60);
 
     private readonly IDatabase connection;
 
     public RedisMarksRepository(RedisConnectionOptions options)
     {
         // Opens a new connection each time this repository is constructed.
-        var cls = ConnectionMultiplexer.Connect(options.ConnectionString);
-        this.connection = cls.GetDatabase(options.Database);
+        var multiplexer = ConnectionMultiplexer.Connect(options.ConnectionString);
+        this.connection = multiplexer.GetDatabase(options.Database);
     }
 
     async Task<long> IMarksRepository.GetMarkAsync(string key)
@@ -30,7 +30,7 @@ internal class RedisMarksRepository : IMarksRepository
 
         // An expired or missing key is recreated as 1 and 1 is returned, so a start mark of 1
         // still matches.
-        await connection.StringSetAsync(key, 1, livetime);
+        await connection.StringSetAsync(key, 1, lifetime);
         return 1;
     }
 
@@ -38,7 +38,7 @@ internal class RedisMarksRepository : IMarksRepository
     {
         var result = await connection.StringIncrementAsync(key);
         // Expiry is refreshed on every increment so active keys stay alive.
-        await connection.KeyExpireAsync(key, livetime);
+        await connection.KeyExpireAsync(key, lifetime);
         return result;
     }
 }
